@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Hardcodet.Wpf.TaskbarNotification;
+using HDDAlert.Logging;
 using HDDAlert.Models;
 using HDDAlert.Services;
 using Serilog;
@@ -13,8 +14,8 @@ namespace HDDAlert
     {
         private MainWindow? _mainWindow;
         private SingleInstanceGuard? _singleInstanceGuard;
-        public static SystemService SystemService { get; } = new SystemService();
         public static UnifiedSettingsService SettingsService { get; } = new UnifiedSettingsService();
+        public static SystemService SystemService { get; } = new SystemService(SettingsService.Load());
         
         public static bool IsShuttingDown { get; set; } = false;
 
@@ -24,6 +25,7 @@ namespace HDDAlert
         /// </summary>
         protected override async void OnStartup(StartupEventArgs e)
         {
+            LoggingConfiguration.ConfigureBootstrap(IsDebugMode(e));
             bool shouldShutdown = false;
             bool updateRequested = false;
             string? executablePath = Environment.ProcessPath;
@@ -50,9 +52,13 @@ namespace HDDAlert
                 {
                     TaskbarIcon.WaitForTaskbarStartup(TimeSpan.FromSeconds(10));
                 }
+                else
+                {
+                    new DebugWindow(LoggingConfiguration.DebugSink).Show();
+                }
 
-                var settingsLoader = new UnifiedSettings();
-                UnifiedSettings appSettings = settingsLoader.LoadFile() ?? new UnifiedSettings();
+                UnifiedSettings appSettings = SettingsService.Load();
+                LoggingConfiguration.Configure(IsDebugMode(e), appSettings);
                 Log.Debug("{Message}", "Application settings loaded.");
 
                 // When this returns true, the main window is never created, and the process starts
@@ -107,7 +113,7 @@ namespace HDDAlert
 
             if (updateRequested && !string.IsNullOrWhiteSpace(executablePath))
             {
-                ExternalProcessLauncher.StartElevatedUpdateReplace(executablePath, Environment.Version.ToString());
+                ExternalProcessLauncher.StartElevatedUpdateReplace(executablePath, typeof(App).Assembly.GetName().Version!.ToString());
                 Log.Debug("{Message}", "Launched elevated update helper and shutting down current process.");
                 Current?.Shutdown();
                 return;
@@ -115,6 +121,12 @@ namespace HDDAlert
 
             TaskbarIcon.WaitForTaskbarStartup(TimeSpan.FromSeconds(10));
             _mainWindow?.ApplyStartupStateAfterLoad();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            LoggingConfiguration.Shutdown();
+            base.OnExit(e);
         }
 
         private static bool IsDebugMode(StartupEventArgs e)
@@ -142,7 +154,7 @@ namespace HDDAlert
                 return false;
             }
 
-            var currentVersion = Environment.Version;
+            var currentVersion = typeof(App).Assembly.GetName().Version!;
             // A missing latest version falls back to the current one, so the comparison below
             // treats it as no update.
             var latestVersion = info.GetLatestVersion() ?? currentVersion;
@@ -215,8 +227,7 @@ namespace HDDAlert
         private void InitializeMainWindow()
         {
             Log.Debug("{Message}", "Initializing MainWindow.");
-            var settingsLoader = new UnifiedSettings();
-            UnifiedSettings appSettings = settingsLoader.LoadFile() ?? new UnifiedSettings();
+            UnifiedSettings appSettings = SettingsService.Load();
             Log.Debug("{Message}", "Settings loaded into MainWindow.");
 
             // This runs before any service is built, so an exception here lands in OnStartup's
@@ -227,7 +238,7 @@ namespace HDDAlert
             string exePath = Environment.ProcessPath ?? AppContext.BaseDirectory;
             bool isPortable = PortableRuntimeGuard.IsPortableBuild();
             var diskMonitoringService = new DiskMonitoringService(isPortable, exePath);
-            var notificationService = new NotificationService();
+            var notificationService = new NotificationService(appSettings, null);
             Log.Debug("{Message}", "Services initialized for MainWindow.");
 
             _mainWindow = new MainWindow(

@@ -250,6 +250,27 @@ namespace HDDAlert
             }
         }
 
+        /// <summary>
+        /// App calls this once the taskbar exists. A window that starts in the tray keeps no
+        /// taskbar button until a tray handler brings it back.
+        /// </summary>
+        internal void ApplyStartupStateAfterLoad()
+        {
+            try
+            {
+                if (_settings.StartMinimizedToTray)
+                {
+                    ShowInTaskbar = false;
+                }
+
+                Log.Debug("{Message}", "Startup state applied after load.");
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error applying the startup state.");
+            }
+        }
+
         private void InitializeRunOnStartupMenuItem()
         {
             try
@@ -806,7 +827,7 @@ namespace HDDAlert
             // A SMART problem escalates to Hot just like overheating. Warning applies only when
             // nothing is worse.
             DiskStatus status = isAnyHddHot || isAnyHddSmartIssue
-                ? DiskStatus.Hot
+                ? DiskStatus.Critical
                 : isAnyHddWarm
                     ? DiskStatus.Warning
                     : DiskStatus.Normal;
@@ -881,7 +902,7 @@ namespace HDDAlert
             }
 
             DiskStatus status = (isAnyHddHot || isSmartIssue)
-                ? DiskStatus.Hot
+                ? DiskStatus.Critical
                 : isAnyHddWarm
                     ? DiskStatus.Warning
                     : DiskStatus.Normal;

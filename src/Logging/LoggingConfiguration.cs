@@ -1,3 +1,4 @@
+using System.IO;
 using HDDAlert.Models;
 using HDDAlert.Services;
 using Serilog;

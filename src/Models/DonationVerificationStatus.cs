@@ -1,11 +1,11 @@
 namespace HDDAlert.Models;
 
 /// <summary>
-/// Donated is zero, so default(DonationVerificationStatus) reads as Donated.
+/// Unavailable is zero, so a result that nobody set reads as unavailable rather than as donated.
 /// </summary>
 public enum DonationVerificationStatus
 {
-    Donated = 0,
-    NotDonated = 1,
-    Unavailable = 2
+    Unavailable = 0,
+    Donated = 1,
+    NotDonated = 2
 }

@@ -66,6 +66,26 @@ public class UnifiedSettings
     public DateTime? DonationLastCheckedUtc { get; set; }
 
     /// <summary>
+    /// Gets or sets the name of the theme file under Themes that is applied at start.
+    /// </summary>
+    public string SelectedTheme { get; set; } = "Dark";
+
+    /// <summary>
+    /// Gets or sets a value indicating whether a portable build installs a newer version at start.
+    /// </summary>
+    public bool AutoUpdateOnStartup { get; set; }
+
+    /// <summary>
+    /// Gets or sets a value indicating whether the main window starts hidden in the tray.
+    /// </summary>
+    public bool StartMinimizedToTray { get; set; }
+
+    /// <summary>
+    /// Gets or sets a value indicating whether the main window loads once before it is hidden.
+    /// </summary>
+    public bool HideUntilWindowLoaded { get; set; }
+
+    /// <summary>
     /// Creates a copy of these settings with copied nested values.
     /// </summary>
     /// <returns>The copied settings.</returns>
@@ -84,7 +104,11 @@ public class UnifiedSettings
             EmailSettings = EmailSettings with { },
             DonationEmail = DonationEmail,
             HasDonated = HasDonated,
-            DonationLastCheckedUtc = DonationLastCheckedUtc
+            DonationLastCheckedUtc = DonationLastCheckedUtc,
+            SelectedTheme = SelectedTheme,
+            AutoUpdateOnStartup = AutoUpdateOnStartup,
+            StartMinimizedToTray = StartMinimizedToTray,
+            HideUntilWindowLoaded = HideUntilWindowLoaded
         };
     }
 
@@ -108,6 +132,10 @@ public class UnifiedSettings
         DonationEmail = source.DonationEmail;
         HasDonated = source.HasDonated;
         DonationLastCheckedUtc = source.DonationLastCheckedUtc;
+        SelectedTheme = source.SelectedTheme;
+        AutoUpdateOnStartup = source.AutoUpdateOnStartup;
+        StartMinimizedToTray = source.StartMinimizedToTray;
+        HideUntilWindowLoaded = source.HideUntilWindowLoaded;
     }
 
     /// <summary>

@@ -60,4 +60,13 @@ public class VersionInfo
     /// </summary>
     [JsonPropertyName("filePathMac")]
     public string? FilePathMac { get; init; }
+
+    /// <summary>
+    /// Parses the server's version string, so that callers compare versions and not text.
+    /// </summary>
+    /// <returns>The version, or null when the server sent none or one that cannot be parsed.</returns>
+    public Version? GetLatestVersion()
+    {
+        return System.Version.TryParse(Version, out var version) ? version : null;
+    }
 }
