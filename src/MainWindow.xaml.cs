@@ -824,7 +824,7 @@ namespace HDDAlert
                 await _notificationService.ShowNotificationAsync($"SMART Status Alert for {disk.DriveLetter}", disk.InterpretedStatus, BalloonIcon.Warning);
             }
 
-            // A SMART problem escalates to Hot just like overheating. Warning applies only when
+            // A SMART problem escalates to Critical just like overheating. Warning applies only when
             // nothing is worse.
             DiskStatus status = isAnyHddHot || isAnyHddSmartIssue
                 ? DiskStatus.Critical
