@@ -21,10 +21,8 @@ public sealed class BugReportService : IBugReportService, IDisposable
 
     public async Task<bool> SendAsync(BugReport report, CancellationToken cancellationToken = default)
     {
-        var body = report.Message + Environment.NewLine
-            + "Stack trace: " + (report.StackTrace ?? "N/A") + Environment.NewLine
-            + "User: " + (report.UserInfo ?? "N/A") + Environment.NewLine
-            + "Environment: " + report.Environment;
+        // The message already holds the environment and the exception details.
+        var body = report.Message + Environment.NewLine + "User: " + (report.UserInfo ?? "N/A");
         var result = await _emailService.SendAsync(
             SupportAddress,
             $"{report.ApplicationName} {report.Version} bug report",
