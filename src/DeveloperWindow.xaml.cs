@@ -1,6 +1,7 @@
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 using System.Windows;
 using System.Windows.Controls;
@@ -190,7 +191,8 @@ namespace HDDAlert
         /// <summary>
         /// Examples: "a b" becomes "\"a b\"", "x\"y" becomes "\"x\\\"y\"", and an empty argument
         /// becomes "\"\"". Quoting the empty argument keeps its position instead of letting it
-        /// vanish in the join.
+        /// vanish in the join. Backslashes before a quote or at the end are doubled, so they do
+        /// not escape the quote that follows them.
         /// </summary>
         private static string QuoteArgument(string argument)
         {
@@ -200,7 +202,7 @@ namespace HDDAlert
             }
 
             return argument.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0
-                ? "\"" + argument.Replace("\"", "\\\"", StringComparison.Ordinal) + "\""
+                ? "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""
                 : argument;
         }
     }

@@ -54,9 +54,11 @@ public class UnifiedSettingsService
             if (migratedSettings != null)
             {
                 migratedSettings.Normalize();
-                // Written to settings.dat before the legacy files are deleted.
-                Save(migratedSettings);
-                DeleteLegacyFiles();
+                // The legacy files are deleted only once settings.dat has been written.
+                if (Save(migratedSettings))
+                {
+                    DeleteLegacyFiles();
+                }
                 return migratedSettings;
             }
 

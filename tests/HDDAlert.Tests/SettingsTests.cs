@@ -99,6 +99,20 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void LegacySettingsXmlIsKeptWhenSettingsDatCannotBeWritten()
+    {
+        var legacyPath = Path.Combine(_legacy.Path, "settings.xml");
+        File.WriteAllText(legacyPath, "<LegacyAppSettings><TimerIntervalMinutes>7</TimerIntervalMinutes></LegacyAppSettings>");
+        // A folder in settings.dat's place makes the write fail.
+        Directory.CreateDirectory(Path.Combine(_data.Path, "settings.dat"));
+
+        var loaded = new UnifiedSettingsService().Load();
+
+        Assert.Equal(7, loaded.TimerIntervalMinutes);
+        Assert.True(File.Exists(legacyPath));
+    }
+
+    [Fact]
     public void UnreadableLegacySettingsXmlIsKeptForALaterAttempt()
     {
         var legacyPath = Path.Combine(_legacy.Path, "settings.xml");
