@@ -328,8 +328,8 @@ namespace HDDAlert
                 finally
                 {
                     // Runs on success, failure result or exception, so the button never stays
-                    // stuck on "Sending...". It is enabled again only while e-mail is switched on.
-                    TestButton.IsEnabled = EnableEmailCheckbox.IsChecked ?? false;
+                    // stuck on "Sending...". The e-mail switch decides whether it is enabled again.
+                    UpdateControlStates();
                     TestButton.Content = "Test Email Settings";
                     Log.Debug("{Message}", "Test button reset.");
                 }
