@@ -1,11 +1,9 @@
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 
 
 namespace HDDAlert
@@ -26,13 +24,13 @@ namespace HDDAlert
         {
             try
             {
-                Serilog.Log.Debug("{Message}", $"Entering DeveloperWindow constructor.");
+                Serilog.Log.Debug("{Message}", "Entering DeveloperWindow constructor.");
                 InitializeComponent();
 
                 // Attach the Closing event handler
                 this.Closing += DeveloperWindow_Closing;
 
-                Serilog.Log.Debug("{Message}", $"Exiting DeveloperWindow constructor.");
+                Serilog.Log.Debug("{Message}", "Exiting DeveloperWindow constructor.");
             }
             catch (Exception ex)
             {
@@ -59,14 +57,14 @@ namespace HDDAlert
         {
             try
             {
-                Serilog.Log.Debug("{Message}", $"ApplyChanges_ClickAsync event triggered.");
+                Serilog.Log.Debug("{Message}", "ApplyChanges_ClickAsync event triggered.");
 
                 // Only SetMainWindow sets the reference, so it must be called before the user can
                 // apply changes.
                 if (_mainWindow == null)
                 {
                     System.Windows.MessageBox.Show("Main window reference is missing.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    Serilog.Log.Debug("{Message}", $"Apply changes aborted: missing main window reference.");
+                    Serilog.Log.Debug("{Message}", "Apply changes aborted: missing main window reference.");
                     return;
                 }
 
@@ -89,17 +87,17 @@ namespace HDDAlert
                             "Changes Not Applied",
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
-                        Serilog.Log.Debug("{Message}", $"Changes were not applied because Drive C was unavailable.");
+                        Serilog.Log.Debug("{Message}", "Changes were not applied because Drive C was unavailable.");
                         return;
                     }
 
                     System.Windows.MessageBox.Show("Changes applied successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
-                    Serilog.Log.Debug("{Message}", $"Changes applied successfully.");
+                    Serilog.Log.Debug("{Message}", "Changes applied successfully.");
                 }
                 else
                 {
                     System.Windows.MessageBox.Show("Please select a valid SMART status.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    Serilog.Log.Debug( "{Message}", $"Apply changes aborted: no SMART status selected.");
+                    Serilog.Log.Debug("{Message}", "Apply changes aborted: no SMART status selected.");
                 }
             }
             catch (Exception ex)
@@ -114,7 +112,7 @@ namespace HDDAlert
 
         private void DeveloperWindow_Closing(object? sender, CancelEventArgs e)
         {
-            Serilog.Log.Debug("{Message}", $"DeveloperWindow_Closing event triggered.");
+            Serilog.Log.Debug("{Message}", "DeveloperWindow_Closing event triggered.");
 
             try
             {
@@ -136,13 +134,13 @@ namespace HDDAlert
                 if (result == MessageBoxResult.No)
                 {
                     e.Cancel = true; // Cancel the closing event
-                    Serilog.Log.Debug("{Message}", $"Restart cancelled by user.");
+                    Serilog.Log.Debug("{Message}", "Restart cancelled by user.");
                     return;
                 }
 
                 e.Cancel = false; // Allow window to close
 
-                Serilog.Log.Debug("{Message}", $"Developer window closed. Restarting application...");
+                Serilog.Log.Debug("{Message}", "Developer window closed. Restarting application...");
 
                 // Restart the main application
                 string? filename = Process.GetCurrentProcess().MainModule?.FileName;
@@ -152,7 +150,7 @@ namespace HDDAlert
                 if (string.IsNullOrEmpty(filename))
                 {
                     Serilog.Log.Error(new InvalidOperationException("MainModule path was null."), "Failed to get the current executable path for restart.");
-                    Serilog.Log.Debug("{Message}", $"Failed to get executable path for restart.");
+                    Serilog.Log.Debug("{Message}", "Failed to get executable path for restart.");
                     return;
                 }
 
@@ -161,7 +159,7 @@ namespace HDDAlert
                 // Each argument is quoted again so the new process receives the same argument list
                 // after the join with spaces.
                 string arguments = string.Join(" ", commandLineArgs.Select(QuoteArgument));
-                Serilog.Log.Debug("{Message}", $"Restarting with arguments: " + arguments);
+                Serilog.Log.Debug("{Message}", "Restarting with arguments: " + arguments);
 
                 // The new process is started before shutdown is requested, so a failed start
                 // leaves the current instance running.
@@ -172,7 +170,7 @@ namespace HDDAlert
                     UseShellExecute = true
                 });
 
-                Serilog.Log.Debug("{Message}", $"New process started for restart.");
+                Serilog.Log.Debug("{Message}", "New process started for restart.");
 
                 // Close the currently running app instance
                 App.ShutdownApplication();
