@@ -163,8 +163,7 @@ namespace HDDAlert
                 return false;
             }
 
-            var installed = await checker.AutoUpdatePortableAsync(info).ConfigureAwait(true);
-            return installed;
+            return await checker.AutoUpdatePortableAsync(info).ConfigureAwait(true);
         }
 
         private void ActivateExistingInstance()
